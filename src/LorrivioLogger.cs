@@ -36,9 +36,9 @@ namespace SytaVan
 
         private LorrivioLogger()
         {
-            // Machine-level TEMP, not the service account's own. If unset, Path.Combine throws,
-            // construction fails inside the static Log's catch, and the next call retries.
-            _pathToLogDirectory = Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine);
+            // Machine-level TEMP, not the service account's own; where it is unset (off Windows),
+            // the process's temp folder.
+            _pathToLogDirectory = Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine) ?? Path.GetTempPath();
             // Taken once per process, so every line of this run goes to one file.
             _logCreationTime = DateTime.Now.ToString("yy-MM-dd_hh-mm-ss-fff", CultureInfo.InvariantCulture);
             LogFilePath = GenerateLogFilepath();

@@ -7,9 +7,9 @@ namespace SytaVan
     {
         /// <summary>
         /// Uses the machine-wide TEMP, not the per-user one, so the log location does not depend on
-        /// the service account's profile.
+        /// the service account's profile; where it is unset (off Windows), the process's temp folder.
         /// </summary>
-        private static readonly string TempDir = Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine);
+        private static readonly string TempDir = Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine) ?? Path.GetTempPath();
         private static readonly string Dir = Path.Combine(TempDir, "LorrivioRemoval");
         private static string _filePath;
         private static readonly object _lock = new object();

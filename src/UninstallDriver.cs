@@ -65,14 +65,14 @@ namespace SytaVan
 
                 // Apply remediation
                 RemoveOldPririnexSnDmftDrivers();
+                // Deletes the whole LorrivioRemoval key, which resets the deferral clock, before the
+                // two markers below are written into it.
+                DeferralPolicy.Clear();
                 // The reboot request is written before the success marker, so that marker is only
                 // present once the reboot flag has been handled.
                 RebootManager.RequestRebootCoalesced();
 
                 WriteSuccessMarker();
-                // Deletes the whole LorrivioRemoval key, including LastSuccessUtc and RebootRequested
-                // written just above, and resets the deferral clock.
-                DeferralPolicy.Clear();
                 return true;
             });
 
