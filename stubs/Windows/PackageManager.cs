@@ -40,7 +40,6 @@ namespace Windows.Management.Deployment
 {
     public enum RemovalOptions
     {
-        None = 0,
         RemoveForAllUsers = 0x80000
     }
 
