@@ -56,7 +56,7 @@ namespace SytaVan
         {
             try
             {
-                string preformattedText = string.Format("{0}\t\t{1}", DateTime.Now.ToString("hh:mm:ss.fff"), message);
+                string preformattedText = string.Format("{0}\t\t{1}", DateTime.Now.ToString("HH:mm:ss.fff"), message);
 
                 LogToFile(preformattedText);
             }

@@ -226,17 +226,19 @@ namespace SytaVan
             // 1. Stop the service
             try
             {
-                ServiceController sc = new ServiceController(serviceName);
-                // Stop is skipped when the service is already stopping, so a StopPending service
-                // goes straight to deletion.
-                if (sc.Status != ServiceControllerStatus.Stopped && sc.Status != ServiceControllerStatus.StopPending)
+                using (ServiceController sc = new ServiceController(serviceName))
                 {
-                    LorrivioLoggerRemoval.Log("Method -> DeleteService -> Stopping " + serviceName + "...");
-                    sc.Stop();
-                    // WaitForStatus throws on the 10-second timeout; the general catch logs it and
-                    // deletion still proceeds.
-                    sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
-                    LorrivioLoggerRemoval.Log("Method -> DeleteService -> Service stopped successfully.");
+                    // Stop is skipped when the service is already stopping, so a StopPending service
+                    // goes straight to deletion.
+                    if (sc.Status != ServiceControllerStatus.Stopped && sc.Status != ServiceControllerStatus.StopPending)
+                    {
+                        LorrivioLoggerRemoval.Log("Method -> DeleteService -> Stopping " + serviceName + "...");
+                        sc.Stop();
+                        // WaitForStatus throws on the 10-second timeout; the general catch logs it and
+                        // deletion still proceeds.
+                        sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
+                        LorrivioLoggerRemoval.Log("Method -> DeleteService -> Service stopped successfully.");
+                    }
                 }
             }
             catch (InvalidOperationException)
@@ -256,7 +258,7 @@ namespace SytaVan
                 var psi = new ProcessStartInfo("sc.exe", $"delete \"{serviceName}\"");
                 psi.UseShellExecute = false;
                 psi.CreateNoWindow = true;
-                Process.Start(psi)?.WaitForExit(5000); // Wait 5s for deletion
+                using (var p = Process.Start(psi)) p?.WaitForExit(5000); // Wait 5s for deletion
                 // This is logged without checking sc.exe's exit code, so it also appears when
                 // deletion failed or timed out.
                 LorrivioLoggerRemoval.Log("Method -> DeleteService -> Service " + serviceName + " deleted.");
@@ -454,11 +456,11 @@ namespace SytaVan
                         // Event handler to capture output live
                         p.OutputDataReceived += (s, e) =>
                         {
-                            if (e.Data != null) outputBuilder.AppendLine(e.Data);
+                            if (e.Data != null) lock (outputBuilder) outputBuilder.AppendLine(e.Data);
                         };
                         p.ErrorDataReceived += (s, e) =>
                         {
-                            if (e.Data != null) outputBuilder.AppendLine("ERR: " + e.Data);
+                            if (e.Data != null) lock (outputBuilder) outputBuilder.AppendLine("ERR: " + e.Data);
                         };
                     }
 
@@ -479,6 +481,8 @@ namespace SytaVan
                     if (!p.WaitForExit(60000))
                     {
                         LorrivioLoggerRemoval.Log("Method -> ExecutePnpUtil -> Timeout (60s) for args: " + args + ". Terminating process.");
+                        p.Kill();
+                        p.WaitForExit();
                     }
                     else if (capture)
                     {

@@ -203,7 +203,7 @@ namespace SytaVan
                                           @"\Software\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\webcam";
                             using (var key = users.OpenSubKey(path))
                             {
-                                if (key != null && CheckWebcamChildren(key))
+                                if (key != null && (CheckWebcamChildren(key) || CheckWebcamKey(key, "NonPackaged")))
                                     return true;
                             }
                         }
@@ -343,9 +343,10 @@ namespace SytaVan
 
             private static bool IsRebootPending()
             {
-                // The returned key is never disposed; only whether it exists matters here.
-                return Registry.LocalMachine
-                    .OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired") != null;
+                // Only whether the key exists matters here.
+                using (var key = Registry.LocalMachine
+                    .OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired"))
+                    return key != null;
             }
         }
 

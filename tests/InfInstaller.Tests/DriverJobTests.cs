@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Microsoft.Win32;
 using Xunit;
@@ -106,6 +107,33 @@ namespace InfInstaller.Tests
                 Assert.Null(key.GetValue("FirstSeenUtc"));
             }
             Assert.Contains("Forced execution due to deferral expiry", Log());
+        }
+
+        [Fact]
+        public void RemediateDefersWhileADesktopAppUsesTheCamera()
+        {
+            string old = Stage("oem3.inf", "2.50.0.0");
+            Stage("oem7.inf", "2.58.65.0");
+            using (RegistryKey app = Registry.Users.CreateSubKey(@"S-1-5-21-1-2-3-1001\Software\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\webcam\NonPackaged\C:#Program Files#Meet#meet.exe"))
+            {
+                app.SetValue("LastUsedTimeStop", 0L, RegistryValueKind.QWord);
+            }
+            // Mono keeps key names in lower case; the hive's name as Windows gives it links to that folder.
+            Process.Start("ln", "-s s-1-5-21-1-2-3-1001 \"" + Path.Combine(RegistryPath, "Users", "S-1-5-21-1-2-3-1001") + "\"").WaitForExit();
+            // A zone in which it is now about 03:00, inside the 01:00 to 05:00 window.
+            int offset = (3 - DateTime.UtcNow.Hour + 36) % 24 - 12;
+            Environment.SetEnvironmentVariable("TZ", offset >= 0 ? "Etc/GMT-" + offset : "Etc/GMT+" + -offset);
+            try
+            {
+                // A deferral waits 60 s before the next attempt, so the run is stopped there.
+                Run("-remediate", out _, timeout: 10000);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", null);
+            }
+            Assert.True(Directory.Exists(old));
+            Assert.Contains("Camera in use", Log());
         }
     }
 }

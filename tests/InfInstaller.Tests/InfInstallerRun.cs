@@ -16,7 +16,7 @@ namespace InfInstaller.Tests
     public abstract class InfInstallerRun : IDisposable
     {
         // Mono reads MONO_REGISTRY_PATH once per process, so it is set before the first registry call.
-        private static readonly string RegistryPath = SetRegistryPath();
+        protected static readonly string RegistryPath = SetRegistryPath();
         private static readonly string RepoRoot = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
         protected static readonly string OutputDirectory = Path.Combine(RepoRoot, "src", "bin",
             new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48");
@@ -49,9 +49,13 @@ namespace InfInstaller.Tests
         {
             Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE", false);
             Registry.ClassesRoot.DeleteSubKeyTree("CLSID", false);
+            foreach (string hive in Registry.Users.GetSubKeyNames())
+            {
+                Registry.Users.DeleteSubKeyTree(hive, false);
+            }
         }
 
-        protected int Run(string command, out string output, string exe = null)
+        protected int Run(string command, out string output, string exe = null, int timeout = -1)
         {
             var psi = new ProcessStartInfo("mono", $"\"{exe ?? Path.Combine(OutputDirectory, "InfInstaller.exe")}\" {command}")
             {
@@ -64,6 +68,10 @@ namespace InfInstaller.Tests
             psi.EnvironmentVariables["PATH"] = Path.Combine(RepoRoot, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
             using (Process process = Process.Start(psi))
             {
+                if (!process.WaitForExit(timeout))
+                {
+                    process.Kill();
+                }
                 output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 return process.ExitCode;
