@@ -23,11 +23,11 @@ namespace SytaVan
             if (OldDriverExists() || DmftChainExists())
             {
                 LorrivioLoggerRemoval.Log("Detection: issue present");
-                return 1;
+                return (int)LorrivioExitCode.IssueDetected;
             }
 
             LorrivioLoggerRemoval.Log("Detection: system compliant");
-            return 0;
+            return (int)LorrivioExitCode.Compliant;
         }
 
         /// <summary>
@@ -79,11 +79,11 @@ namespace SytaVan
             if (!success)
             {
                 LorrivioLoggerRemoval.Log("Remediation deferred or failed");
-                return 3;
+                return (int)LorrivioExitCode.Deferred;
             }
 
             LorrivioLoggerRemoval.Log("Remediation successful");
-            return 0;
+            return (int)LorrivioExitCode.Compliant;
         }
 
         public static string getBundledDriverVersion()
@@ -119,11 +119,11 @@ namespace SytaVan
                 if (!success)
                 {
                     LorrivioLoggerRemoval.Log("Driver remediation failed after retries");
-                    return 4;
+                    return (int)LorrivioExitCode.Partial;
                 }
 
                 LorrivioLoggerRemoval.Log("Driver remediation successful");
-                return 0;
+                return (int)LorrivioExitCode.Compliant;
             }
             catch (Exception ex)
             {
