@@ -75,8 +75,6 @@ namespace SytaVan
 
             try
             {
-                FileInfo filename = new FileInfo(LogFilePath);
-
                 // AppendText creates the file on first write. Reopening per line leaves nothing
                 // buffered if the service stops.
                 using (StreamWriter sw = File.AppendText(LogFilePath))

@@ -80,8 +80,7 @@ namespace SytaVan
         /// </summary>
         public static void RemoveAllExceptVersion(Version keepVersion)
         {
-            var all = EnumerateDrivers();
-            var drivers = all.Where(d => d.InfName.Equals(TargetInf, StringComparison.OrdinalIgnoreCase) && d.Version != null).ToList();
+            var drivers = EnumerateDrivers().Where(d => d.InfName.Equals(TargetInf, StringComparison.OrdinalIgnoreCase) && d.Version != null).ToList();
 
             // A single copy is left alone even when its version differs from keepVersion.
             if (drivers.Count <= 1)
@@ -328,12 +327,11 @@ namespace SytaVan
                     Match verMatch = Regex.Match(block, @"(\d+\.\d+\.\d+\.\d+)");
 
                     string oemInf = oemMatch.Value;
-                    string drvInf = infName;
                     string versionStr = verMatch.Value;
 
                     // Blocks without both names, such as the header text, are dropped; a missing
                     // version only leaves Version null.
-                    if (string.IsNullOrEmpty(oemInf) || string.IsNullOrEmpty(drvInf))
+                    if (string.IsNullOrEmpty(oemInf) || string.IsNullOrEmpty(infName))
                         continue;
 
                     Version ver = null;
@@ -343,7 +341,7 @@ namespace SytaVan
                     list.Add(new DriverInfo
                     {
                         OemInf = oemInf,
-                        InfName = drvInf,
+                        InfName = infName,
                         Version = ver
                     });
                 }

@@ -18,7 +18,7 @@ namespace SytaVan
         /// </summary>
         public static int DetectState()
         {
-            LorrivioLoggerRemoval.Log($"InfInstaller: Invoked with args: {string.Join(" ", new[] { "-detect" })}");
+            LorrivioLoggerRemoval.Log("InfInstaller: Invoked with args: -detect");
 
             if (OldDriverExists() || DmftChainExists())
             {
@@ -100,7 +100,7 @@ namespace SytaVan
         /// </summary>
         public static int Remediate()
         {
-            LorrivioLoggerRemoval.Log($"InfInstaller: Invoked with args: {string.Join(" ", new[] { "-removedriver" })}");
+            LorrivioLoggerRemoval.Log("InfInstaller: Invoked with args: -removedriver");
             try
             {
                 var bundledInfPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "lnvvsndmft.inf");
